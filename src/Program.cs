@@ -15,8 +15,8 @@ namespace PicasaWebDownloader
 	{
 		// URL format example: http://picasaweb.google.com/<user>/<album>#<photo id>
         private static readonly Regex PicasaWebURLPattern = new Regex(@"
-				^(http://picasaweb\.google\.(?<tld>"+TopLevelDomainPattern+@")/((?<username>\w(\w|\.)+)/(?<album>\w(\w|\.)+))
-								|(data/feed/base/user/(?<username>\w(\w|\.)+)/album(?<qual>id)/(?<album>\d+)))
+				^(http://picasaweb\.google\.(?<tld>"+TopLevelDomainPattern+@")/((data/feed/base/user/(?<username>\w(\w|\.)+)/album(?<qual>id)/(?<album>\d+))
+								|((?<username>\w(\w|\.)+)/(?<album>\w(\w|\.)+))))
 					(\?.*(?<authkey>authkey\=(\w|-)+))?
 							",
 			RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);

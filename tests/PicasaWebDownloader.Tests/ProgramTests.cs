@@ -81,6 +81,22 @@ namespace PicasaWebDownloader.Tests
 		}
 
 		[Fact]
+		public void FeedAddressSavesEveryPhotoAndKeepsItsAuthkey()
+		{
+			byte[] first = addPhoto("joe", "5123", "a.jpg");
+			byte[] second = addPhoto("joe", "5123", "b.jpg");
+			string target = Path.Combine(root, "out");
+
+			string output = run("http://picasaweb.google.com/data/feed/base/user/joe/albumid/5123?kind=photo&alt=rss&hl=en_US&access=public", target);
+
+			Assert.Contains("All done.", output);
+			Assert.Equal(first, File.ReadAllBytes(Path.Combine(target, "a.jpg")));
+			Assert.Equal(second, File.ReadAllBytes(Path.Combine(target, "b.jpg")));
+			Assert.Contains("Can't open feed http://picasaweb.google.com/data/feed/api/user/joe/albumid/999?kind=photo&authkey=Gv1-x2",
+				run("http://picasaweb.google.com/data/feed/base/user/joe/albumid/999?kind=photo&authkey=Gv1-x2", target));
+		}
+
+		[Fact]
 		public void ErrorsAreReported()
 		{
 			Assert.Contains("Unrecognized PicasaWeb URL http://example.com/joe/Trip", run("http://example.com/joe/Trip"));
