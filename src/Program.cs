@@ -160,7 +160,8 @@ namespace PicasaWebDownloader
             {
                 // The last URL segment, unescaped, becomes the file name, e.g. "my%20pic.jpg"
                 // gives "my pic.jpg".
-                string filename = addSuffixToFile(leafName(Uri.UnescapeDataString(uri.Segments[uri.Segments.GetUpperBound(0)])));
+                string path = addSuffixToFile(Path.Combine(targetFolder, leafName(Uri.UnescapeDataString(uri.Segments[uri.Segments.GetUpperBound(0)]))));
+                string filename = Path.GetFileName(path);
                 string msg = "\r" + prefix + "{0,5}/{1,5}kb\t{2}";
                 string result = "\r" + prefix + "       Done  ";
                 Console.Write(msg, '?', '?', filename);
@@ -169,13 +170,13 @@ namespace PicasaWebDownloader
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
                     using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                     {
-                        using (Stream file = File.Create(Path.Combine(targetFolder, filename)))
+                        using (Stream file = File.Create(path))
                         {
                             download(resp, file, delegate(long offset, long len)
                             {
                                 // ContentLength is negative when the server sends no length, so it
                                 // is only divided when positive.
-                                Console.Write(msg, offset / 1024, (len > 0) ? len / 1024 : 63, filename);
+                                Console.Write(msg, offset / 1024, (len > 0) ? (object)(len / 1024) : '?', filename);
                             });
                             Console.WriteLine(result);
                         }

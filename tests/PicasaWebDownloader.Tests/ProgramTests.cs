@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using PicasaWebStub;
@@ -94,6 +95,20 @@ namespace PicasaWebDownloader.Tests
 			Assert.Equal(second, File.ReadAllBytes(Path.Combine(target, "b.jpg")));
 			Assert.Contains("Can't open feed http://picasaweb.google.com/data/feed/api/user/joe/albumid/999?kind=photo&authkey=Gv1-x2",
 				run("http://picasaweb.google.com/data/feed/base/user/joe/albumid/999?kind=photo&authkey=Gv1-x2", target));
+		}
+
+		[Fact]
+		public void NamesThatExistInTheTargetFolderAreNumbered()
+		{
+			byte[] bytes = addPhoto("joe", "Trip", "a.jpg");
+			string target = Path.Combine(root, "out");
+
+			for (int i = 0; i < 3; i++)
+				run("http://picasaweb.google.com/joe/Trip", target);
+
+			Assert.Equal(new[] { "a (2).jpg", "a (3).jpg", "a.jpg" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+			foreach (string file in Directory.GetFiles(target))
+				Assert.Equal(bytes, File.ReadAllBytes(file));
 		}
 
 		[Fact]
