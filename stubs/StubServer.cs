@@ -59,13 +59,14 @@ namespace PicasaWebStub
 		{
 			Uri url = context.Request.Url;
 			string[] parts = url.AbsolutePath.Split('/').Select(Uri.UnescapeDataString).ToArray();
+			// /photos/<user>/<album>/<file>
+			string photo = (parts.Length == 5 && parts[1] == "photos") ? Path.Combine(albumsFolder, parts[2], parts[3], parts[4]) : null;
 			byte[] body = null;
 			// /data/feed/api/user/<user>/album/<album> or /data/feed/api/user/<user>/albumid/<album>
 			if (parts.Length == 8 && String.Join("/", parts, 0, 5) == "/data/feed/api/user" && (parts[6] == "album" || parts[6] == "albumid"))
 				body = feed(context.Request.LocalEndPoint, parts[5], parts[7]);
-			// /photos/<user>/<album>/<file>
-			else if (parts.Length == 5 && parts[1] == "photos" && File.Exists(Path.Combine(albumsFolder, parts[2], parts[3], parts[4])))
-				body = File.ReadAllBytes(Path.Combine(albumsFolder, parts[2], parts[3], parts[4]));
+			else if (photo != null && File.Exists(photo))
+				body = File.ReadAllBytes(photo);
 
 			HttpListenerResponse resp = context.Response;
 			resp.StatusCode = (body != null) ? 200 : 404;
