@@ -39,7 +39,7 @@ namespace PicasaWebDownloader.Tests
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(root, "albums", user, album)).FullName;
 			byte[] bytes = new byte[40000];
-			new Random(name.Length).NextBytes(bytes);
+			Random.Shared.NextBytes(bytes);
 			File.WriteAllBytes(Path.Combine(folder, name), bytes);
 			return bytes;
 		}
