@@ -209,8 +209,8 @@ namespace PicasaWebDownloader
 			{
 				// A numbered name bumps its number, e.g. "pic (2).jpg" becomes "pic (3).jpg".
 				// Recursion repeats until a name is free.
-				int offset = int.Parse(parsed.Groups["number"].Value)+1;
-				return addSuffixToFile(parsed.Result("${prefix}("+offset+")${ext}"));
+				int number = int.Parse(parsed.Groups["number"].Value)+1;
+				return addSuffixToFile(parsed.Result("${prefix}("+number+")${ext}"));
 			}
 			else
 				return addSuffixToFile(Path.Combine(
